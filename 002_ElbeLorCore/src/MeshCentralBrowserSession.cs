@@ -18,3 +18,5 @@ public sealed class MeshCentralBrowserSession
     public string ContextId { get; }
     public IReadOnlyList<MeshCentralBrowserCookie> Cookies { get; }
 }
+
+public sealed record MeshCentralBrowserCookie(string Name, string Value);
