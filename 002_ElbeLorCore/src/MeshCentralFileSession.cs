@@ -18,7 +18,7 @@ public sealed class MeshCentralFileSession : IDisposable
         }
     }
     private WebSocket _socket;
-    internal Func<CancellationToken, Task<MeshCentralFileSession>>? Reconnect { get; set; }
+    public Func<CancellationToken, Task<MeshCentralFileSession>>? Reconnect { get; set; }
     public Action<string>? RecoveryStatus { get; set; }
     private const int TransferBlock = 64 * 1024;
     private const int TransferWindow = 8;
@@ -26,7 +26,7 @@ public sealed class MeshCentralFileSession : IDisposable
     private readonly SemaphoreSlim _gate = new(1, 1); private readonly CancellationTokenSource _lifetime = new();
     internal MeshCentralFileSession(WebSocket socket) { _socket = socket; }
     public bool IsConnected => !_lifetime.IsCancellationRequested && _socket.State == WebSocketState.Open;
-    internal static async Task<MeshCentralFileSession> ConnectAsync(Uri relay, string? fingerprint, CancellationToken token)
+    public static async Task<MeshCentralFileSession> ConnectAsync(Uri relay, string? fingerprint, CancellationToken token)
     {
         var socket=new ClientWebSocket(); socket.Options.KeepAliveInterval=TimeSpan.FromSeconds(15);
         socket.Options.RemoteCertificateValidationCallback = (_, certificate, _, errors) =>

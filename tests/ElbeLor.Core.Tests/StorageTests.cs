@@ -71,7 +71,8 @@ public sealed class StorageTests : IDisposable
         var id = Guid.NewGuid().ToString("N");
         var folder = Path.Combine(_root, ScreenClipboardMailbox.FolderName);
         var request = new ScreenClipboardRequest(id, "read", expires.ToUnixTimeMilliseconds());
-        await File.WriteAllTextAsync(Path.Combine(folder, id + ".request.json"), JsonSerializer.Serialize(request, json));
+        await File.WriteAllTextAsync(Path.Combine(folder, id + ".partial"), JsonSerializer.Serialize(request, json));
+        File.Move(Path.Combine(folder, id + ".partial"), Path.Combine(folder, id + ".request.json"));
         var response = Path.Combine(folder, id + ".response.json");
         for (var wait = 0; !File.Exists(response); wait++)
         {
