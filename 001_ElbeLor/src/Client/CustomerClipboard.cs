@@ -168,8 +168,8 @@ internal sealed class CustomerClipboard : IDisposable
                         _clipboard.Sequence, null, null, _root, null,
                         System.Diagnostics.Process.GetCurrentProcess().SessionId.ToString(
                             System.Globalization.CultureInfo.InvariantCulture)) with
-                    { ClipboardDeferred = _clipboard is IDeferredClipboardSurface,
-                      OfferId = _offer?.Requested == true ? _offer.Id : null };
+                    { SupportsDeferredFiles = _clipboard is IDeferredClipboardSurface,
+                      PasteOffer = _offer?.Requested == true ? _offer.Id : null };
                 case "offer":
                     if (!Support.AllowControl || !Support.AllowClipboard || !Support.AllowFiles)
                         throw new InvalidOperationException(

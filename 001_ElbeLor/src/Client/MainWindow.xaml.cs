@@ -166,7 +166,7 @@ public partial class MainWindow : Window
         }
         else if (state == AgentSessionState.Connecting)
             SetStatus("Agent در حال اتصال و ثبت جلسه است…", Color.FromRgb(247, 144, 9));
-        else if (state == AgentSessionState.RetryingConnection)
+        else if (state == AgentSessionState.Disconnected)
         {
             SetStatus("اتصال Agent تأیید نشده؛ تلاش برای اتصال…", Color.FromRgb(247, 144, 9));
             ErrorText.Text = detail ?? string.Empty;
@@ -230,8 +230,8 @@ public partial class MainWindow : Window
         var native = _clipboard.NativeStatus();
         // Names from the native status are preferred while it reports a connection. Otherwise the
         // names come from the peer list, with duplicates removed.
-        var names = native.Connected
-            ? native.Names
+        var names = native.Enforced
+            ? native.Peers
             : status.Peers.Select(p => p.Name).Distinct().ToArray();
         PeerText.Text = names.Length == 0
             ? "هنوز کارشناسی متصل نشده است"
