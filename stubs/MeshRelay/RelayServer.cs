@@ -21,7 +21,7 @@ public sealed class RelayServer : IDisposable
         _ = AcceptAsync();
     }
 
-    public string Root { get; }
+    internal string Root { get; }
     public Uri Uri => new($"ws://127.0.0.1:{((IPEndPoint)_listener.LocalEndpoint).Port}/meshrelay.ashx");
 
     /// <summary>Called with the connection's socket after each file block it took or sent.</summary>
