@@ -36,8 +36,8 @@ public sealed class CacheMaintenance : IDisposable
             // The sequence number is read before and after collecting the paths so a clipboard
             // change in between invalidates the list.
             var sequence = WindowsClipboard.GetClipboardSequenceNumber();
-            var paths = System.Windows.Clipboard.ContainsFileDropList() ? System.Windows.Clipboard.GetFileDropList().Cast<string>().ToArray() : [];
             var deferred = DeferredClipboard.Current;
+            var paths = deferred is not { OwnsClipboard: true } && System.Windows.Clipboard.ContainsFileDropList() ? System.Windows.Clipboard.GetFileDropList().Cast<string>().ToArray() : [];
             // Files still owned by deferred clipboard content are protected too, even though they
             // are not yet a drop list.
             if (deferred is { OwnsClipboard: true }) paths = [.. paths, .. deferred.CachedPaths];
