@@ -165,13 +165,19 @@ public sealed class MeshCentralFileSession : IDisposable
     {
         using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct); deadline.CancelAfter(TimeSpan.FromSeconds(15));
         var id = Guid.NewGuid().ToString("N");
-        await TransferSendAsync(new { action="pdesk", op="hello", id }, deadline.Token).ConfigureAwait(false);
-        var reply = TransferReplyAsync(id, deadline.Token);
-        // The hello is sent again every 500 ms until a reply comes or the 15 s deadline passes,
-        // because a hello sent before the agent is listening gets no answer.
-        while (await Task.WhenAny(reply, Task.Delay(500, deadline.Token)).ConfigureAwait(false) != reply)
-        { deadline.Token.ThrowIfCancellationRequested(); await TransferSendAsync(new{action="pdesk",op="hello",id},deadline.Token).ConfigureAwait(false); }
-        var response = await reply.ConfigureAwait(false);
+        JsonElement response;
+        try
+        {
+            await TransferSendAsync(new { action="pdesk", op="hello", id }, deadline.Token).ConfigureAwait(false);
+            var reply = TransferReplyAsync(id, deadline.Token);
+            // The hello is sent again every 500 ms until a reply comes or the 15 s deadline passes,
+            // because a hello sent before the agent is listening gets no answer.
+            while (await Task.WhenAny(reply, Task.Delay(500, deadline.Token)).ConfigureAwait(false) != reply)
+            { deadline.Token.ThrowIfCancellationRequested(); await TransferSendAsync(new{action="pdesk",op="hello",id},deadline.Token).ConfigureAwait(false); }
+            response = await reply.ConfigureAwait(false);
+        }
+        // A passed deadline, not the caller's token, counts as a broken link, so it leads to a reconnect.
+        catch (OperationCanceledException ex) when (!ct.IsCancellationRequested) { throw new TransferTransportException(ex); }
         if (String(response, "op")!="hello" || response.GetProperty("version").GetInt32()!=1)
             throw new RemoteTransferException("قابلیت ادامهٔ فایل در مشتری آماده نیست؛ جلسه را دوباره باز کنید.");
     }

@@ -29,7 +29,13 @@ public sealed class SessionHistory
     public SessionHistory(string? path = null) => _path = Path.GetFullPath(
         path ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ElbeLor", "session-history.json"));
 
-    public IReadOnlyList<SupportHistoryEntry> Read()
+    public IReadOnlyList<SupportHistoryEntry> Read() => Read(forUpdate: false);
+
+    /// <summary>
+    /// For an update, only a missing file reads as empty; a locked or oversized one throws, so the
+    /// write that follows cannot replace the history with an empty list.
+    /// </summary>
+    private IReadOnlyList<SupportHistoryEntry> Read(bool forUpdate)
     {
         try
         {
@@ -40,7 +46,7 @@ public sealed class SessionHistory
             return JsonSerializer.Deserialize<SupportHistoryEntry[]>(File.ReadAllText(_path)) ?? [];
         }
         // سابقهٔ ناموجود، بیش از اندازه بزرگ یا خراب به صورت فهرست خالی خوانده می‌شود.
-        catch (IOException)
+        catch (IOException exception) when (!forUpdate || exception is FileNotFoundException or DirectoryNotFoundException)
         {
             return [];
         }
@@ -91,7 +97,7 @@ public sealed class SessionHistory
             }
             if (!entered) throw new IOException("سابقهٔ جلسه در حال به‌روزرسانی است؛ دوباره تلاش کنید.");
             // Reading inside the lock makes the read-change-write cycle atomic across processes.
-            var items = Read().ToList();
+            var items = Read(forUpdate: true).ToList();
             change(items);
             Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
             // Writing to a unique temporary file and then replacing leaves readers with either the

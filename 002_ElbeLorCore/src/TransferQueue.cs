@@ -108,7 +108,7 @@ public sealed class TransferQueue
                 catch(OperationCanceledException)when(item.Token.IsCancellationRequested&&!token.IsCancellationRequested)
                 {item.Finish(TransferStatus.Cancelled);}
                 catch(OperationCanceledException){item.Finish(TransferStatus.Cancelled);throw;}
-                catch(Exception ex){item.Finish(TransferStatus.Failed,ex.Message);return;}
+                catch(Exception ex){item.Finish(TransferStatus.Failed,ex.Message);}
             }
         }
         finally{IsRunning=false;}

@@ -114,6 +114,7 @@ internal sealed class RelayConnection(RelayServer relay, WebSocket socket)
         switch (op)
         {
             case "hello":
+                if (relay.IgnoreHello) break;
                 await SendAsync(new { action = "pdesk", op = "hello", id, version = 1 }, token);
                 break;
             case "upload":

@@ -27,6 +27,9 @@ public sealed class RelayServer : IDisposable
     /// <summary>Called with the connection's socket after each file block it took or sent.</summary>
     public Action<WebSocket>? OnBlock { get; set; }
 
+    /// <summary>While set, the agent's file side stays silent to a hello, as one that is not listening yet.</summary>
+    public bool IgnoreHello { get; set; }
+
     /// <summary>What a resumable upload holds for its id; it outlives the connection that began it.</summary>
     internal ConcurrentDictionary<string, ResumableUpload> Uploads { get; } = new();
 

@@ -84,6 +84,13 @@ public sealed class FileTransferTests : IDisposable
         await session.UploadResumableAsync(local, "/");
         Assert.Equal(File.ReadAllBytes(local), File.ReadAllBytes(Path.Combine(_remote, "report.bin")));
         Assert.Contains(statuses, status => status.Length > 0);
+
+        // A far end that never answers the hello is reconnected to, not taken for a cancel.
+        File.Delete(Path.Combine(_remote, "report.bin"));
+        _relay.IgnoreHello = true;
+        session.Reconnect = token => { _relay.IgnoreHello = false; return ConnectAsync(token); };
+        await session.UploadResumableAsync(local, "/");
+        Assert.Equal(File.ReadAllBytes(local), File.ReadAllBytes(Path.Combine(_remote, "report.bin")));
     }
 
     [Fact]

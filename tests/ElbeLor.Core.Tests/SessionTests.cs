@@ -19,21 +19,21 @@ public class SessionTests
     }
 
     [Fact]
-    public async Task FailureStopsTheRunAndCancelledItemsCanRetry()
+    public async Task FailureMovesOnToTheNextItemAndCancelledItemsCanRetry()
     {
         var queue = new TransferQueue();
         TransferQueueItem failing = new("upload", "a.txt", "/in", 10), waiting = new("upload", "b.txt", "/in", 10), cancelled = new("upload", "c.txt", "/in", 10);
         foreach (var item in new[] { failing, waiting, cancelled }) queue.Items.Add(item);
         cancelled.Cancel();
         Assert.Equal(TransferStatus.Cancelled, cancelled.Status);
-        await queue.RunAsync((item, _) => throw new IOException("disk full"), default);
+        await queue.RunAsync((item, _) => item == failing ? throw new IOException("disk full") : Task.CompletedTask, default);
         Assert.Equal((TransferStatus.Failed, "disk full"), (failing.Status, failing.Detail));
-        Assert.Equal(TransferStatus.Waiting, waiting.Status);
+        Assert.Equal(TransferStatus.Completed, waiting.Status);
 
         failing.Retry();
         cancelled.Retry();
-        await queue.RunAsync(async (item, token) => { if (item == waiting) { item.Cancel(); await Task.Delay(-1, token); } }, default);
-        Assert.Equal([TransferStatus.Completed, TransferStatus.Cancelled, TransferStatus.Completed], queue.Items.Select(i => i.Status));
+        await queue.RunAsync(async (item, token) => { if (item == failing) { item.Cancel(); await Task.Delay(-1, token); } }, default);
+        Assert.Equal([TransferStatus.Cancelled, TransferStatus.Completed, TransferStatus.Completed], queue.Items.Select(i => i.Status));
     }
 
     [Fact]

@@ -21,6 +21,9 @@ public sealed class StorageTests : IDisposable
         Assert.NotNull(entry.EndedUtc);
         Assert.Throws<ArgumentException>(() => history.Start("s2", "C", "123456789", "https://user:secret@help.example/", "O"));
         Assert.Single(history.Read());
+        using (new FileStream(Path.Combine(_root, "history.json"), FileMode.Open, FileAccess.Read, FileShare.None))
+            Assert.Throws<IOException>(() => history.SaveNote("s1", "while locked"));
+        Assert.Equal("printer fixed", Assert.Single(history.Read()).Note);
     }
 
     [Fact]

@@ -75,7 +75,7 @@ internal sealed class CustomerClipboard : IDisposable
             // Peer names that are missing or empty are dropped. The rest are cut to 80 characters
             // and de-duplicated.
             _lastNative = (root.GetProperty("enforced").GetBoolean(), root.GetProperty("peers").EnumerateArray()
-                .Select(p => p.GetProperty("name").GetString() ?? "")
+                .Select(p => p.TryGetProperty("name", out var name) && name.ValueKind == JsonValueKind.String ? name.GetString()! : "")
                 .Where(n => n.Length > 0)
                 .Select(n => n[..Math.Min(n.Length, 80)])
                 .Distinct().ToArray());

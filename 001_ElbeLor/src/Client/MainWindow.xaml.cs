@@ -335,11 +335,12 @@ public partial class MainWindow : Window
         _sessionTimer.Stop();
         EndSession();
         // The agent did not confirm that it stopped, so the window stays open. _isClosing is reset
-        // so status refreshes keep running.
+        // and the timer restarted so status refreshes keep running.
         if (_session != null)
         {
             e.Cancel = true;
             _isClosing = false;
+            _sessionTimer.Start();
         }
         base.OnClosing(e);
     }
