@@ -1,8 +1,4 @@
-using System;
 using System.IO;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
 using System.Text.Json;
 using ElbeLor.Core;
 using ElbeLor.Theme;

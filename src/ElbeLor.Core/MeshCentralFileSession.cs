@@ -1,10 +1,8 @@
 using System.Buffers.Binary;
-using System.IO;
 using System.Net.Security;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using System.Text.Encodings.Web;
 using System.Text.Json;
 
 namespace ElbeLor.Core;

@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace ElbeLor.Core;
 
 /// <summary>آیتم فهرست فایل راه دور.</summary>

@@ -1,15 +1,6 @@
 using System.Security.Cryptography;
-using System.Net.WebSockets;
 using System.Globalization;
-using System.Collections.Concurrent;
-using System.IO.Pipes;
-using System.Web;
-using System.Linq;
-using System.Text.Encodings.Web;
 using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Threading.Channels;
-using System.Threading;
 using System.Text.RegularExpressions;
 
 namespace ElbeLor.Core;

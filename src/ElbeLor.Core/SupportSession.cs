@@ -1,5 +1,3 @@
-using System.Linq;
-
 namespace ElbeLor.Core;
 
 public sealed record SupportSessionStatus(bool AllowControl,bool AllowFiles,bool AllowClipboard,SupportPeer[] Peers,SupportMessage[] Messages,bool NativeReady=false,string? ClientVersion=null,int ClipboardProtocol=0,long ChatRevision=0);

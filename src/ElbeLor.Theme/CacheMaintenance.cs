@@ -1,6 +1,5 @@
 using System.IO;
 using System.Runtime.InteropServices;
-using System.Windows;
 using System.Windows.Threading;
 using ElbeLor.Core;
 
