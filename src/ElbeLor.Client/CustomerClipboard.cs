@@ -9,7 +9,7 @@ internal sealed class CustomerClipboard : IDisposable
 {
     private readonly ScreenClipboardMailbox _mailbox;
     private readonly string _root;
-    private readonly Core.CacheLease _incoming;
+    private readonly CacheLease _incoming;
     private readonly System.Windows.Threading.Dispatcher _dispatcher;
     private readonly IClipboardSurface _clipboard;
     private PendingClipboardOffer? _offer;
@@ -21,7 +21,7 @@ internal sealed class CustomerClipboard : IDisposable
     public CustomerClipboard(string directory,
         System.Windows.Threading.Dispatcher dispatcher, IClipboardSurface? clipboard = null)
     {
-        _root = Path.Combine(directory, "TalrodexClipboard");
+        _root = Path.Combine(directory, ScreenClipboardMailbox.FolderName);
         _dispatcher = dispatcher;
         _clipboard = clipboard ?? new SystemClipboard();
         
@@ -46,7 +46,7 @@ internal sealed class CustomerClipboard : IDisposable
         // The file is written to a side file and then moved over the target. Readers of
         // policy.json therefore never see a half-written file.
         var partial = path + ".partial";
-        File.WriteAllText(partial, System.Text.Json.JsonSerializer.Serialize(new
+        File.WriteAllText(partial, JsonSerializer.Serialize(new
         {
             Support.AllowControl,
             Support.AllowFiles,
@@ -59,7 +59,7 @@ internal sealed class CustomerClipboard : IDisposable
     {
         try
         {
-            using var document = System.Text.Json.JsonDocument.Parse(
+            using var document = JsonDocument.Parse(
                 File.ReadAllText(Path.Combine(_root, "native-status.json")));
             var root = document.RootElement;
             var utc = root.GetProperty("utc").GetInt64();
@@ -78,7 +78,7 @@ internal sealed class CustomerClipboard : IDisposable
             return _lastNative;
         }
         catch (IOException) { return FreshNative(); }
-        catch (System.Text.Json.JsonException) { return FreshNative(); }
+        catch (JsonException) { return FreshNative(); }
     }
 
     /// <summary>

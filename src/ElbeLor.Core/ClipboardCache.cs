@@ -46,7 +46,7 @@ public static class ClipboardCache
     {
         var now = utcNow ?? DateTime.UtcNow;
         // Trimming the trailing separator lets the parent comparison below match exactly.
-        root = (Path.GetFullPath(root ?? Root)).TrimEnd(Path.DirectorySeparatorChar);
+        root = Path.GetFullPath(root ?? Root).TrimEnd(Path.DirectorySeparatorChar);
         if (!Directory.Exists(root) || !UnlinkedPath(root)) return new(0, 0, 0);
         var clipboard = clipboardPaths.Select(Path.GetFullPath).ToArray();
         var batches = new List<(string Path, long Size, DateTime Seen, bool Protected)>();

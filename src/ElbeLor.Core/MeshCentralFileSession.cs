@@ -73,7 +73,7 @@ public sealed class MeshCentralFileSession : IDisposable
             // A first byte of 0 or '{' would be mistaken for a control or JSON frame by the
             // receiver, so such blocks go out with a leading 0 byte (index 0) that marks them as
             // raw data; other blocks are sent from index 1 with no prefix.
-            var parity=buffer[1]==0 || buffer[1]=='{'; buffer[0]=0; await _socket.SendAsync(buffer.AsMemory(parity ? 0 : 1, count + (parity?1:0)), WebSocketMessageType.Binary, true, ct).ConfigureAwait(false);
+            var marked=buffer[1]==0 || buffer[1]=='{'; buffer[0]=0; await _socket.SendAsync(buffer.AsMemory(marked ? 0 : 1, count + (marked?1:0)), WebSocketMessageType.Binary, true, ct).ConfigureAwait(false);
             await UploadReplyAsync("uploadack", id, ct).ConfigureAwait(false); sent+=count; progress?.Report(sent);
         }
         await SendJsonAsync(new { action="uploaddone", reqid=id }, ct).ConfigureAwait(false);
@@ -116,7 +116,7 @@ public sealed class MeshCentralFileSession : IDisposable
     private static string? String(JsonElement root, string name) => root.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
     private async Task UploadReplyAsync(string action, string id, CancellationToken token)
     {
-        var reply=await ReadReplyAsync(root => { var matches=String(root,"reqid")==id; if(matches){var a=String(root,"action"); matches=a is "uploadstart" or "uploadack" or "uploaddone" or "uploaderror";} return matches; }, token).ConfigureAwait(false);
+        var reply=await ReadReplyAsync(root => String(root,"reqid")==id && String(root,"action") is "uploadstart" or "uploadack" or "uploaddone" or "uploaderror", token).ConfigureAwait(false);
         if (String(reply, "action") != action) throw new IOException("ارسال فایل انجام نشد؛ فضای دیسک و اجازهٔ نوشتن در پوشهٔ مقصد را بررسی کنید.");
     }
     private async Task<JsonElement> ReadReplyAsync(Func<JsonElement, bool> matches, CancellationToken token)

@@ -43,7 +43,7 @@ public sealed class CacheMaintenance : IDisposable
             if (WindowsClipboard.GetClipboardSequenceNumber() != sequence) return null;
             // Pruning runs off the UI thread; the callback stops removals if the clipboard changes
             // mid-pass, since new contents may reference cached files. Limit: 512 MiB.
-            return await Task.Run(() => ClipboardCache.Prune(paths, limit: 512L * 1024 * 1024, canDelete: () => WindowsClipboard.GetClipboardSequenceNumber() == sequence));
+            return await Task.Run(() => ClipboardCache.Prune(paths, limit: ClipboardCache.DefaultLimit, canDelete: () => WindowsClipboard.GetClipboardSequenceNumber() == sequence));
         }
         catch (Exception ex) when (ex is ExternalException or IOException or UnauthorizedAccessException) { return null; }
         finally { _busy = false; }

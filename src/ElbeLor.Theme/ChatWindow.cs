@@ -94,12 +94,12 @@ public sealed class ChatWindow : Window
             }
             foreach (var message in status.Messages)
             {
-                var text = new StackPanel { };
+                var body = new StackPanel();
                 var meta = new TextBlock { Text = message.Sender + " · " + message.Utc.ToLocalTime().ToString("HH:mm"), FontSize = 11 };
                 meta.SetResourceReference(TextBlock.ForegroundProperty, "MutedBrush");
-                text.Children.Add(meta);
-                text.Children.Add(new TextBlock { Text = message.Text, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 5, 0, 0) });
-                var bubble = new Border { Child = text, CornerRadius = new CornerRadius(12), Padding = new Thickness(12), Margin = new Thickness(0, 0, 0, 10) };
+                body.Children.Add(meta);
+                body.Children.Add(new TextBlock { Text = message.Text, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 5, 0, 0) });
+                var bubble = new Border { Child = body, CornerRadius = new CornerRadius(12), Padding = new Thickness(12), Margin = new Thickness(0, 0, 0, 10) };
                 // The "customer" session id marks this side's own messages for the own-bubble
                 // brush.
                 bubble.SetResourceReference(Border.BackgroundProperty, message.SessionId == "customer" ? "ChatOwnBrush" : "ChatPeerBrush");
