@@ -9,22 +9,22 @@ namespace ElbeLor.Core;
 /// </summary>
 public sealed class DeviceSessionLease : IDisposable
 {
-    private readonly System.Threading.Mutex _mutex;
+    private readonly Mutex _mutex;
     private bool _disposed;
 
-    private DeviceSessionLease(System.Threading.Mutex mutex) { _mutex = mutex; }
+    private DeviceSessionLease(Mutex mutex) { _mutex = mutex; }
 
     public static DeviceSessionLease Acquire(string code)
     {
         if (!SessionCode.IsValid(code)) throw new ArgumentException("Invalid support code.", nameof(code));
-        System.Threading.Mutex? mutex = null;
+        Mutex? mutex = null;
         bool acquired;
         try
         {
-            mutex = new System.Threading.Mutex(false,
+            mutex = new Mutex(false,
                 @"Global\PDesk.Customer." + SessionCode.Normalize(code));
             try { acquired = mutex.WaitOne(0); }
-            catch (System.Threading.AbandonedMutexException) { acquired = true; }
+            catch (AbandonedMutexException) { acquired = true; }
             if (!acquired)
                 throw new InvalidOperationException("جلسه‌ای با همین کد روی این سیستم فعال است؛ دوباره شروع پشتیبانی را بزنید تا کد تازه ساخته شود.");
             return new DeviceSessionLease(mutex);
